@@ -162,7 +162,7 @@ namespace Ixviro.Desktop
                     // Login, logout, profile and refresh handlers run on the thread pool. Toggle
                     // and quit run on the calling thread.
                     _popupWindow.SetCallbacks(
-                        onVpnToggle: () => ToggleVpn(),
+                        onToggleVpn: () => ToggleVpn(),
                         onLogin: () => _ = Task.Run(() => ExecuteLoginCommandAsync("PopupClick")),
                         onLogout: () => _ = Task.Run(() => OnLogoutClickAsync()),
                         onQuit: () => OnQuitClick(null, null),
