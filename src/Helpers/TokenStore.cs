@@ -34,7 +34,10 @@ namespace Ixviro.Desktop.Helpers
 
         public Task ClearAsync()
         {
-            File.Delete(_path);
+            if (File.Exists(_path))
+            {
+                File.Delete(_path);
+            }
             return Task.CompletedTask;
         }
     }

@@ -9,7 +9,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Ixviro.Desktop.Configuration;
-using Ixviro.Desktop.DI;
+using Ixviro.Desktop.Helpers;
 using Ixviro.Desktop.Models;
 using Ixviro.Desktop.Services.Interfaces;
 using Ixviro.Desktop.Services.Ixviro;
@@ -32,6 +32,8 @@ namespace Ixviro.Desktop.Tests
         [ModuleInitializer]
         internal static void PointSettingsAtTestFolders()
         {
+            // GetFolderPath answers "" for a folder that does not exist.
+            Directory.CreateDirectory(DataHome);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
             Environment.SetEnvironmentVariable("IXVIRO_CLI", typeof(StandIn).Assembly
                 .GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "StandInPath").Value);
@@ -49,7 +51,7 @@ namespace Ixviro.Desktop.Tests
             listener.Stop();
             Environment.SetEnvironmentVariable("IXVIRO_LOCALAPI_PIPE", "ixviro-test-" + Guid.NewGuid().ToString("N")[..8]);
             Environment.SetEnvironmentVariable("IXVIRO_SIGNIN_PORT", port.ToString());
-            File.Delete(Path.Combine(IxviroFolder, "session.token"));
+            await new TokenStore().ClearAsync();
 
             var standIn = new StandIn(Process.Start(new ProcessStartInfo(new AppConfig().IxviroCliPath) { RedirectStandardOutput = true })!);
             using var client = new LocalApiHttpClientFactory(new AppConfig()).CreatePipeClient();
