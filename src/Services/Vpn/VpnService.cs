@@ -50,6 +50,7 @@ namespace Ixviro.Desktop.Services.Vpn
                 {
                     ClientLogger.Log("VPN", "ixviro up completed successfully");
                 }
+                await _trayStateService.RequestVpnStatusAsync().ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -79,6 +80,7 @@ namespace Ixviro.Desktop.Services.Vpn
                 {
                     ClientLogger.Log("VPN", "ixviro down completed successfully");
                 }
+                await _trayStateService.RequestVpnStatusAsync().ConfigureAwait(false);
             }
             catch (Exception ex)
             {
