@@ -728,7 +728,10 @@ namespace Ixviro.Desktop
             }
         }
 
-        private async Task RefreshProfilesAsync()
+        /// <summary>
+        /// Returns the current profile id the service reported, or null when the request failed.
+        /// </summary>
+        private async Task<string?> RefreshProfilesAsync()
         {
             try
             {
@@ -752,10 +755,12 @@ namespace Ixviro.Desktop
                         UpdatePopupIfVisible();
                     });
                 }
+                return response?.CurrentProfileId;
             }
             catch (Exception ex)
             {
                 Log($"RefreshProfiles error: {ex.Message}");
+                return null;
             }
         }
 
@@ -766,8 +771,10 @@ namespace Ixviro.Desktop
             var delay = TimeSpan.FromMilliseconds(300);
             for (var attempt = 0; attempt < 10; attempt++)
             {
-                await RefreshProfilesAsync().ConfigureAwait(false);
-                if (string.Equals(_vm.CurrentProfileId, expectedCurrentId, StringComparison.Ordinal))
+                // The view model already holds the locally applied id, so the service's answer is
+                // checked instead.
+                var currentId = await RefreshProfilesAsync().ConfigureAwait(false);
+                if (string.Equals(currentId, expectedCurrentId, StringComparison.Ordinal))
                 {
                     return;
                 }
@@ -816,7 +823,14 @@ namespace Ixviro.Desktop
             {
                 Log("Menu: Profile switch successful");
                 await RefreshProfilesUntilCurrentAsync(profileId).ConfigureAwait(false);
-                await _trayStateService.RequestStatusAsync().ConfigureAwait(false);
+                try
+                {
+                    await _trayStateService.RequestStatusAsync().ConfigureAwait(false);
+                }
+                catch (Exception ex)
+                {
+                    Log($"Menu: Status request after profile switch failed: {ex.Message}");
+                }
                 
                 // ログインしていない場合はログインフローを開始
                 // disco キー未登録時はサーバーが 401 で認証 URL を返すため、ログインが必要

@@ -26,9 +26,9 @@ namespace Ixviro.Desktop
         private Action? _onAddAccount;
         private Action? _onRefreshProfiles;
         /// <summary>
-        /// Set by any mouse press inside the window and consumed by the next Deactivated. Action
-        /// handlers clear it before Hide so the press that triggered them is not carried into a
-        /// later focus loss.
+        /// Set by any mouse press inside the window until its release, and consumed by a
+        /// Deactivated in between. Action handlers clear it before Hide so the press that
+        /// triggered them is not carried into a later focus loss.
         /// </summary>
         private bool _clickedInside = false;
 
@@ -40,6 +40,7 @@ namespace Ixviro.Desktop
 
             // ウィンドウ内の任意の場所をクリックしたら FocusLost で閉じないようにする
             this.PreviewMouseDown += (s, e) => { _clickedInside = true; };
+            this.PreviewMouseUp += (s, e) => { _clickedInside = false; };
 
             UpdateUI();
         }
@@ -167,10 +168,18 @@ namespace Ixviro.Desktop
             {
                 DnsText.Text = _vm.DnsDisplay;
             }
+            else
+            {
+                DnsText.Text = string.Empty;
+            }
 
             if (hasIPv4)
             {
                 IPv4Text.Text = _vm.IxviroIPv4;
+            }
+            else
+            {
+                IPv4Text.Text = string.Empty;
             }
 
             if (hasIPv6)

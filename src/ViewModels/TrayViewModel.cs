@@ -148,7 +148,13 @@ namespace Ixviro.Desktop.ViewModels
         public ObservableCollection<Models.ProfileInfo> Profiles
         {
             get => _profiles;
-            set => SetField(ref _profiles, value);
+            set
+            {
+                if (SetField(ref _profiles, value))
+                {
+                    OnPropertyChanged(nameof(HasMultipleProfiles));
+                }
+            }
         }
 
         public bool HasMultipleProfiles => _profiles.Count > 1;
