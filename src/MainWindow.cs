@@ -28,7 +28,7 @@ namespace Ixviro.Desktop
         private readonly IIxviroProcessService _processService;
         private readonly IProfileService _profileService;
 
-        // Tray icon components - Track A Refactor
+        // Tray icon components
         private TaskbarIcon? _trayIcon;
         private bool _trayIconUnavailableLogged;
         private TrayPopupWindow? _popupWindow;
@@ -70,7 +70,7 @@ namespace Ixviro.Desktop
                     InitializeComponent();
                     Log("InitializeComponent end");
                     
-                    // Track A: Setup out-of-process tray icon
+                    // Set up the tray icon
                     InitializeTrayIcon();
                 }
                 catch (Exception ex)
@@ -96,7 +96,7 @@ namespace Ixviro.Desktop
 
                 try 
                 {
-                    // Track A: TrayMenu no longer built with WPF
+                    // The tray menu is not built with WPF
                     Log("TrayMenu built (runtime)");
                 }
                 catch (Exception ex) { Log("BuildTrayMenu error: " + ex.Message); }
@@ -872,7 +872,7 @@ namespace Ixviro.Desktop
                 return;
             }
 
-            // Phase 1: ログイン URL が daemon から届くまでポーリングする
+            // ログイン URL が daemon から届くまでポーリングする
             Log("Menu: Switched to empty profile, waiting for login URL from daemon");
             // Any earlier add-account poll is cancelled so only one loop runs. 600 s caps the wait
             // at ten minutes.
