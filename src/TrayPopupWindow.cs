@@ -231,8 +231,8 @@ namespace Ixviro.Desktop
 
             // Before layout both Actual sizes are 0. The fallbacks are Width (300 in the XAML) and
             // 350.
-            var actualWidth = ActualWidth > 0 ? (double)ActualWidth : Width;
-            var actualHeight = ActualHeight > 0 ? (double)ActualHeight : 350;
+            var actualWidth = ActualWidth > 0 ? ActualWidth : Width;
+            var actualHeight = ActualHeight > 0 ? ActualHeight : 350;
 
             // Tray popups typically grow upward. Keep the window within the non-taskbar work area.
             Left = workingArea.Right - actualWidth - 16;

@@ -436,8 +436,7 @@ namespace Ixviro.Desktop.Services.Auth
             // Trim removes surrounding whitespace such as a trailing newline. "abc\n" becomes
             // "abc".
             string trimmed = token.Trim();
-            string simplifiedToken = trimmed;
-            foreach (char ch in simplifiedToken)
+            foreach (char ch in trimmed)
             {
                 // Only printable ASCII 32 to 126 is allowed, space included. "ab c" passes.
                 // "ab\tc" or any non-ASCII letter rejects the whole token.

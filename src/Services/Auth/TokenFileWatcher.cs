@@ -159,8 +159,7 @@ namespace Ixviro.Desktop.Services.Auth
             }
 
             string trimmed = token.Trim();
-            string simplifiedToken = trimmed;
-            foreach (char ch in simplifiedToken)
+            foreach (char ch in trimmed)
             {
                 if (ch < 32 || ch > 126)
                 {
