@@ -13,7 +13,7 @@ namespace Ixviro.Desktop.ViewModels
         public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
         
         private bool _isLoggedIn = false;
-        private int _vpnStatus = 0; // 0=切断, 1=接続
+        private int _vpnStatus = VpnIndicator.Disconnected; // 0=切断, 1=接続
         private string? _email = null;
         private string? _userName = null;
         private string? _domain = null;
@@ -159,11 +159,11 @@ namespace Ixviro.Desktop.ViewModels
 
         public bool HasMultipleProfiles => _profiles.Count > 1;
 
-        public bool IsVpnConnected => _vpnStatus == 1;
+        public bool IsVpnConnected => _vpnStatus == VpnIndicator.Connected;
         public string VpnStatusText => _vpnStatus switch
         {
-            0 => "Internet Security Disconnected",
-            1 => "Internet Security Connected",
+            VpnIndicator.Disconnected => "Internet Security Disconnected",
+            VpnIndicator.Connected => "Internet Security Connected",
             _ => "Internet Security Unknown"
         };
 
